@@ -59,7 +59,7 @@ namespace WINLIRC_PLUGIN
                 LoadMPCommands();
 
                 // try to load the plugin xml file
-                doc.Load(Application.ExecutablePath.Remove(Application.ExecutablePath.LastIndexOf("\\")).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
+                doc.Load(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
 
                 Logging.Log("MP is connected to WInLIRC");
 
@@ -74,7 +74,7 @@ namespace WINLIRC_PLUGIN
                 try
                 {
                     LoadMPCommands();
-                    doc.Load(Application.ExecutablePath.Remove(Application.ExecutablePath.LastIndexOf("\\")).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
+                    doc.Load(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
                 }
                 catch
                 {
@@ -268,7 +268,7 @@ namespace WINLIRC_PLUGIN
             settings.Indent = true;
 
             // This overwrites the file at the same path that connect and LoadSettingsFromXML read.
-            XmlWriter writer = XmlWriter.Create(Application.ExecutablePath.Remove(Application.ExecutablePath.LastIndexOf("\\")).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml",settings);
+            XmlWriter writer = XmlWriter.Create(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml",settings);
 
             writer.WriteStartElement("WINLIRC_PLUGIN_SETTINGS");
             
@@ -329,7 +329,7 @@ namespace WINLIRC_PLUGIN
                 Logging.Log("Loading settings from xml:");
                 // Reloading also replaces the doc used for normal-mode lookups. If the load fails,
                 // the lists below are left untouched.
-                doc.Load(Application.ExecutablePath.Remove(Application.ExecutablePath.LastIndexOf("\\")).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
+                doc.Load(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
                 XmlElement root = doc.DocumentElement;
                 XmlNodeList nodes = (XmlNodeList)root.GetElementsByTagName("CMD");
                 Logging.Log("Commands in XML file:");
@@ -659,7 +659,7 @@ namespace WINLIRC_PLUGIN
             if (enabled)
             {
                 // Open the file.
-                FileStream Log_fs = new FileStream(Application.ExecutablePath.Remove(Application.ExecutablePath.LastIndexOf("\\")).ToString() + "\\plugins\\process\\WinLIRC_Plugin.txt", FileMode.Append, FileAccess.Write);
+                FileStream Log_fs = new FileStream(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.txt", FileMode.Append, FileAccess.Write);
                 StreamWriter log = new StreamWriter(Log_fs);
 
                 // Log the Date.
