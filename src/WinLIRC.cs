@@ -51,8 +51,10 @@ namespace WINLIRC_PLUGIN
                 Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 client.BeginConnect(remoteEP, new AsyncCallback(ConnectCallback), client);
                 // Receive must not start before the socket is connected; ConnectCallback sets this
-                // event only after EndConnect returns.
+                // event once the connect attempt ends, and a refused connection goes on to the catch.
                 connectDone.WaitOne();
+                if (!client.Connected)
+                    throw new SocketException((int)SocketError.NotConnected);
 
                 Receive(client); // Start the receice loop 
 
@@ -97,7 +99,7 @@ namespace WINLIRC_PLUGIN
             }
             catch
             {
-
+                connectDone.Set();
             }
         }
 
