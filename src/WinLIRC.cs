@@ -391,7 +391,7 @@ namespace WINLIRC_PLUGIN
             // Selecting an action raises MPCommands_SelectedIndexChanged, which stores the same
             // value back into CommandTable.
             if (Connection.CommandTable[temp].ToString() == "")
-                MPCommands.SelectedItem = "";
+                MPCommands.SelectedIndex = -1;
             else
                 MPCommands.SelectedItem = Connection.CommandTable[temp];
 
