@@ -149,12 +149,12 @@ namespace WINLIRC_PLUGIN
                     if (configmode == true)
                     {
                         // Only the key-down message of a press is learned, so holding a key adds
-                        // it once. Pressing it again adds a duplicate entry.
+                        // it once. A key already learned is not added again.
                         if (GetCommandName(state.sb.ToString(), true) != "null")
                         {
                             // wnd is non-null here because ShowPlugin assigns it before raising
                             // configmode.
-                            if (wnd.learn == true)
+                            if (wnd.learn == true && !IRcommands.Contains(GetCommandName(state.sb.ToString(), true)))
                             {
                                 IRcommands.Add(GetCommandName(state.sb.ToString(), true));      // Add the command to a collection used to save in the xml file
                                 wnd.IRcommands.Items.Add(GetCommandName(state.sb.ToString(), true));  // adding command knames to winforms
