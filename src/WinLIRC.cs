@@ -235,6 +235,8 @@ namespace WINLIRC_PLUGIN
                 MPcommands = Enum.GetValues(typeof(MediaPortal.GUI.Library.Action.ActionType));
                 Logging.Log("MP commands loaded into mpcommands with " + MPcommands.Length.ToString() + " commands");
 
+                // connect's catch calls this again when the xml file fails to load
+                wnd.MPCommands.Items.Clear();
                 for (int iCount = 0; iCount < MPcommands.Length; ++iCount)
                 {
                     wnd.MPCommands.Items.Add(MPcommands.GetValue(iCount).ToString());
