@@ -142,8 +142,7 @@ namespace WINLIRC_PLUGIN
                     // log the data
                     Logging.Log("Data: " + state.sb.ToString());
                     // A message with fewer than three space-separated fields throws here. The
-                    // catch below then skips the re-arm at the end, and no further keys are
-                    // received.
+                    // catch below then starts the next receive.
                     Logging.Log("Command: " + GetCommandName(state.sb.ToString(), false));
 
                     if (configmode == true)
@@ -169,7 +168,7 @@ namespace WINLIRC_PLUGIN
                         {
 
                             // Enum.Parse throws on a name that is not an ActionType. Like any
-                            // exception before the re-arm below, that ends the receive loop.
+                            // exception before the re-arm below, that skips only this message.
                             MediaPortal.GUI.Library.Action ActionToPerform = new MediaPortal.GUI.Library.Action((MediaPortal.GUI.Library.Action.ActionType) Enum.Parse(typeof(MediaPortal.GUI.Library.Action.ActionType), ActionToSend), 0, 0);
                             MediaPortal.GUI.Library.GUIGraphicsContext.OnAction(ActionToPerform);
                         }
@@ -196,6 +195,11 @@ namespace WINLIRC_PLUGIN
             }
             catch
             {
+                // A message that could not be handled must not end the loop; a socket that
+                // failed or was closed is no longer connected, and the loop ends there.
+                Socket client = ((StateObject)ar.AsyncState).workSocket;
+                if (client.Connected)
+                    Receive(client);
             }
         }
 

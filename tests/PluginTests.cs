@@ -107,7 +107,7 @@ namespace WINLIRC_PLUGIN.Tests
         [Fact]
         public void RunModeSendsTheMappedActionOfAKeyDownOnly()
         {
-            WriteSettings("UP|ACTION_MOVE_UP", "RED|", "OK|ACTION_SELECT_ITEM");
+            WriteSettings("UP|ACTION_MOVE_UP", "RED|", "NEW|ACTION_OF_A_NEWER_HOST", "OK|ACTION_SELECT_ITEM");
             List<MPAction.ActionType> sent = new List<MPAction.ActionType>();
             GUIGraphicsContext.OnAction = action => { lock (sent) sent.Add(action.Type); };
             Listen();
@@ -117,6 +117,7 @@ namespace WINLIRC_PLUGIN.Tests
             Send("0000000000000001 01 UP myremote");
             Send("0000000000000002 00 RED myremote");
             Send("0000000000000003 00 BLUE myremote");
+            Send("0000000000000005 00 NEW myremote");
             Send("0000000000000004 00 OK myremote");
 
             WaitFor(() => { lock (sent) return sent.Count >= 2; });
