@@ -152,12 +152,16 @@ namespace WINLIRC_PLUGIN
                         if (GetCommandName(state.sb.ToString(), true) != "null")
                         {
                             // wnd is non-null here because ShowPlugin assigns it before raising
-                            // configmode.
-                            if (wnd.learn == true && !IRcommands.Contains(GetCommandName(state.sb.ToString(), true)))
+                            // configmode. This runs on a socket thread, so the key is added on the
+                            // thread that owns the form.
+                            wnd.Invoke((MethodInvoker)delegate
                             {
-                                IRcommands.Add(GetCommandName(state.sb.ToString(), true));      // Add the command to a collection used to save in the xml file
-                                wnd.IRcommands.Items.Add(GetCommandName(state.sb.ToString(), true));  // adding command knames to winforms
-                            }
+                                if (wnd.learn == true && !IRcommands.Contains(GetCommandName(state.sb.ToString(), true)))
+                                {
+                                    IRcommands.Add(GetCommandName(state.sb.ToString(), true));      // Add the command to a collection used to save in the xml file
+                                    wnd.IRcommands.Items.Add(GetCommandName(state.sb.ToString(), true));  // adding command knames to winforms
+                                }
+                            });
                         }
                     }
                     else

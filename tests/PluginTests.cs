@@ -32,6 +32,7 @@ namespace WINLIRC_PLUGIN.Tests
             File.Delete(Xml);
             File.Delete(Log);
             NewProcess();
+            Control.CheckForIllegalCrossThreadCalls = true; // as under a debugger: a control used from another thread throws
         }
 
         public void Dispose()
@@ -63,13 +64,20 @@ namespace WINLIRC_PLUGIN.Tests
             if (peer == null)
                 peer = server.AcceptSocket();
             peer.Send(Encoding.ASCII.GetBytes(line + "\n"));
-            Thread.Sleep(300); // one message a receive
+            for (int i = 0; i < 6; i++) // one message a receive, while the form's thread runs what is sent to it
+            {
+                Thread.Sleep(50);
+                Application.DoEvents();
+            }
         }
 
         static void WaitFor(Func<bool> done)
         {
             for (int i = 0; i < 100 && !done(); i++)
+            {
                 Thread.Sleep(50);
+                Application.DoEvents();
+            }
             Assert.True(done());
         }
 
@@ -141,6 +149,8 @@ namespace WINLIRC_PLUGIN.Tests
             Click("Button_Learn");
             Assert.Empty(Keys());
             Assert.False(Connection.wnd.Controls["Btn_Save"].Enabled);
+            bool redrawn = false;
+            Connection.wnd.IRcommands.Invalidated += delegate { redrawn = true; };
 
             Send("0000000000000001 00 UP myremote");
             Send("0000000000000001 01 UP myremote");
@@ -150,6 +160,7 @@ namespace WINLIRC_PLUGIN.Tests
             WaitFor(() => Keys().Contains("GREEN"));
             Click("Button_Learn");
 
+            Assert.True(redrawn); // the window shows the keys as they are learned
             Assert.Equal(new[] { "UP", "RED", "GREEN" }, Keys());
             Assert.Equal(new[] { "", "", "" }, Connection.CommandTable.Cast<string>());
             Assert.True(Connection.wnd.Controls["Btn_Save"].Enabled);
