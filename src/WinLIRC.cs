@@ -40,6 +40,7 @@ namespace WINLIRC_PLUGIN
         
         public static Settings wnd = null;                       // Will become the reference to the settings form 
         public static Array MPcommands;                          // A list of MP commands
+        public static Socket client = null;                      // The connection to winlirc, closed when the plugin stops
 
         // Set up the connection between mediaportal and winlirc
         public static void connect()
@@ -48,7 +49,7 @@ namespace WINLIRC_PLUGIN
             {
                 // connect to the winlirc server
                 IPEndPoint remoteEP = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
-                Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 client.BeginConnect(remoteEP, new AsyncCallback(ConnectCallback), client);
                 // Receive must not start before the socket is connected; ConnectCallback sets this
                 // event once the connect attempt ends, and a refused connection goes on to the catch.
@@ -579,7 +580,7 @@ namespace WINLIRC_PLUGIN
 
         void MediaPortal.GUI.Library.IPlugin.Stop()
         {
-
+            Connection.client.Close();
         }
 
         public string PluginName()
