@@ -62,7 +62,7 @@ namespace WINLIRC_PLUGIN
                 LoadMPCommands();
 
                 // try to load the plugin xml file
-                doc.Load(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
+                doc.Load(Path.GetDirectoryName(Application.ExecutablePath) + "\\plugins\\process\\WinLIRC_Plugin.xml");
 
                 Logging.Log("MP is connected to WInLIRC");
 
@@ -77,7 +77,7 @@ namespace WINLIRC_PLUGIN
                 try
                 {
                     LoadMPCommands();
-                    doc.Load(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
+                    doc.Load(Path.GetDirectoryName(Application.ExecutablePath) + "\\plugins\\process\\WinLIRC_Plugin.xml");
                 }
                 catch
                 {
@@ -281,7 +281,7 @@ namespace WINLIRC_PLUGIN
             settings.Indent = true;
 
             // This overwrites the file at the same path that connect and LoadSettingsFromXML read.
-            XmlWriter writer = XmlWriter.Create(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml",settings);
+            XmlWriter writer = XmlWriter.Create(Path.GetDirectoryName(Application.ExecutablePath) + "\\plugins\\process\\WinLIRC_Plugin.xml",settings);
 
             writer.WriteStartElement("WINLIRC_PLUGIN_SETTINGS");
             
@@ -306,7 +306,7 @@ namespace WINLIRC_PLUGIN
             try
             {
                 XmlElement root = doc.DocumentElement;
-                XmlNodeList nodes = (XmlNodeList)root.GetElementsByTagName("CMD");
+                XmlNodeList nodes = root.GetElementsByTagName("CMD");
 
                 // With duplicate keys, the first matching CMD node wins.
                 for (int i = 0; i < nodes.Count; i++)
@@ -342,9 +342,9 @@ namespace WINLIRC_PLUGIN
                 Logging.Log("Loading settings from xml:");
                 // Reloading also replaces the doc used for normal-mode lookups. If the load fails,
                 // the lists below are left untouched.
-                doc.Load(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.xml");
+                doc.Load(Path.GetDirectoryName(Application.ExecutablePath) + "\\plugins\\process\\WinLIRC_Plugin.xml");
                 XmlElement root = doc.DocumentElement;
-                XmlNodeList nodes = (XmlNodeList)root.GetElementsByTagName("CMD");
+                XmlNodeList nodes = root.GetElementsByTagName("CMD");
                 Logging.Log("Commands in XML file:");
                 //Clear out the old data
                 CommandTable.Clear();
@@ -672,7 +672,7 @@ namespace WINLIRC_PLUGIN
             if (enabled)
             {
                 // Open the file.
-                FileStream Log_fs = new FileStream(Path.GetDirectoryName(Application.ExecutablePath).ToString() + "\\plugins\\process\\WinLIRC_Plugin.txt", FileMode.Append, FileAccess.Write);
+                FileStream Log_fs = new FileStream(Path.GetDirectoryName(Application.ExecutablePath) + "\\plugins\\process\\WinLIRC_Plugin.txt", FileMode.Append, FileAccess.Write);
                 StreamWriter log = new StreamWriter(Log_fs);
 
                 // Log the Date.
