@@ -213,9 +213,7 @@ namespace WINLIRC_PLUGIN
         // only the first repeat (key down) of a key is returned.
         private static string GetCommandName(string Data, bool risingedge)
         {
-            string Newdata = Data;
-            string[] split;
-            split = Newdata.Split(' ');
+            string[] split = Data.Split(' ');
             if (risingedge == true)
             {
                 // Field 1 is the repeat count. "00" marks the first message of a press, and field
@@ -311,9 +309,7 @@ namespace WINLIRC_PLUGIN
                 // With duplicate keys, the first matching CMD node wins.
                 for (int i = 0; i < nodes.Count; i++)
                 {
-                    string temp = nodes[i].InnerText;
-                    string[] split;
-                    split = temp.Split('|');
+                    string[] split = nodes[i].InnerText.Split('|');
                     if (split[0] == ReceivedCommand)
                     {
                         if (split[1] != "")
@@ -352,9 +348,7 @@ namespace WINLIRC_PLUGIN
                 wnd.IRcommands.Items.Clear();
                 for (int i = 0; i < nodes.Count; i++)
                 {
-                    string temp = nodes[i].InnerText;
-                    string[] split;
-                    split = temp.Split('|');
+                    string[] split = nodes[i].InnerText.Split('|');
                     IRcommands.Add(split[0]);       // Recall all the remote keys that was saved
                     // A CMD without "|" throws here, and the catch keeps only the entries read
                     // before it.
