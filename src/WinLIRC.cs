@@ -387,18 +387,18 @@ namespace WINLIRC_PLUGIN
         // that command will be selected in the MPcommands listbox
         private void commands_SelectedIndexChanged(object sender, EventArgs e)
         {
-            int temp =  IRcommands.SelectedIndex;
+            int keyIndex = IRcommands.SelectedIndex;
             // During learning CommandTable is not yet rebuilt and can be shorter than the key
             // list, so this bound is needed.
-            if (temp < 0 || temp >= Connection.CommandTable.Count)
+            if (keyIndex < 0 || keyIndex >= Connection.CommandTable.Count)
                 return;
             
             // Selecting an action raises MPCommands_SelectedIndexChanged, which stores the same
             // value back into CommandTable.
-            if (Connection.CommandTable[temp].ToString() == "")
+            if (Connection.CommandTable[keyIndex].ToString() == "")
                 MPCommands.SelectedIndex = -1;
             else
-                MPCommands.SelectedItem = Connection.CommandTable[temp];
+                MPCommands.SelectedItem = Connection.CommandTable[keyIndex];
 
 
         }
@@ -440,12 +440,12 @@ namespace WINLIRC_PLUGIN
         {
             // The listbox index doubles as the CommandTable index, which holds only while both key
             // lists are filled in the same order.
-            int temp = IRcommands.SelectedIndex;
-            if (temp < 0 || temp >= Connection.CommandTable.Count || MPCommands.SelectedItem == null)
+            int keyIndex = IRcommands.SelectedIndex;
+            if (keyIndex < 0 || keyIndex >= Connection.CommandTable.Count || MPCommands.SelectedItem == null)
                 return;
             // The action name is stored as text and later parsed back with Enum.Parse, so it must
             // be an ActionType name.
-            Connection.CommandTable[temp] = MPCommands.SelectedItem.ToString();  
+            Connection.CommandTable[keyIndex] = MPCommands.SelectedItem.ToString();  
         }
 
         private void Btn_Save_Click(object sender, EventArgs e)
